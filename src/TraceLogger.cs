@@ -326,7 +326,7 @@ namespace ValsaRa
 		/// </summary>
 		public void DeleteOldEntries()
 		{
-			if (this.UseTraceLogDelete && !this.DeleteAtTimeOfDay.HasValue && TraceLogger.NextDeleteTime < DateTime.Now)
+			if (this.UseTraceLogDelete && TraceLogger.NextDeleteTime < DateTime.Now)
 			{
 				// The cutoff is measured from now. Example: 90 days on 1 June 12:00 removes
 				// everything before 3 March 12:00.
@@ -667,7 +667,7 @@ namespace ValsaRa
 				{
 					// For TrainingEvents, ordinals 0 and 1 are skipped and ordinal 2 opens the
 					// step. Ordinals above 2 fall through to normal change tracing.
-					if (e.Column.Ordinal < 1)
+					if (e.Column.Ordinal < 2)
 					{
 						return;
 					}
