@@ -338,7 +338,6 @@ namespace SqlServerStandIn
 		private static void WriteResultSet(BinaryWriter w, SqliteEngine.Result Result)
 		{
 			int count = Result.Columns.Count;
-			bool[] plp = new bool[count];
 			w.Write((byte)0x81);
 			w.Write((ushort)count);
 			for (int c = 0; c < count; c++)
@@ -354,15 +353,14 @@ namespace SqlServerStandIn
 					case SqliteEngine.Kind.Float: w.Write(new byte[] { 0x6D, 0x08 }); break;
 					case SqliteEngine.Kind.Variant: w.Write((byte)0x62); w.Write(8009); break;
 					case SqliteEngine.Kind.String:
-						foreach (object[] row in Result.Rows)
-						{ plp[c] |= row[c] is string s && s.Length > 4000; }
 						w.Write((byte)0xE7);
-						w.Write((ushort)(plp[c] ? 0xFFFF : 8000));
+						w.Write((ushort)8000);
 						w.Write(Collation);
 						break;
 					default: w.Write((byte)0x26); w.Write((byte)column.Size); break;
 				}
-				WriteBVarChar(w, column.Name);
+				// A name is at most 128 characters, as in SQL Server (SQLite names an expression by its text).
+				WriteBVarChar(w, column.Name.Length > 128 ? column.Name.Substring(0, 128) : column.Name);
 			}
 			foreach (object[] row in Result.Rows)
 			{
@@ -373,7 +371,12 @@ namespace SqlServerStandIn
 					if (kind == SqliteEngine.Kind.Variant)
 					{ WriteVariant(w, row[c]); }
 					else if (kind == SqliteEngine.Kind.String)
-					{ WriteString(w, (string)row[c], plp[c]); }
+					{
+						byte[] text = row[c] == null ? null : Encoding.Unicode.GetBytes((string)row[c]);
+						w.Write((ushort)(text == null ? 0xFFFF : text.Length));
+						if (text != null)
+						{ w.Write(text); }
+					}
 					else if (row[c] == null)
 					{ w.Write((byte)0); }
 					else
@@ -384,30 +387,6 @@ namespace SqlServerStandIn
 					}
 				}
 			}
-		}
-
-		private static void WriteString(BinaryWriter w, string Value, bool Plp)
-		{
-			byte[] data = Value == null ? null : Encoding.Unicode.GetBytes(Value);
-			if (!Plp)
-			{
-				w.Write((ushort)(data == null ? 0xFFFF : data.Length));
-			}
-			else if (data == null)
-			{
-				w.Write(ulong.MaxValue);
-				return;
-			}
-			else
-			{
-				w.Write((ulong)data.Length);
-				if (data.Length > 0)
-				{ w.Write(data.Length); }
-			}
-			if (data != null)
-			{ w.Write(data); }
-			if (Plp)
-			{ w.Write(0); }
 		}
 
 		private static void WriteVariant(BinaryWriter w, object Value)
@@ -489,19 +468,16 @@ namespace SqlServerStandIn
 				case 0x26:
 				case 0x68:
 				case 0x6F:
-				case 0x6D:
 					r.ReadByte();
 					int length = r.ReadByte();
 					return length == 0 ? null : FixedValue(type, r.ReadBytes(length));
 				case 0xE7:
-				case 0xA7:
 					ushort max = r.ReadUInt16();
 					r.ReadBytes(5);
-					Encoding encoding = type == 0xE7 ? Encoding.Unicode : Encoding.Latin1;
 					if (max != 0xFFFF)
 					{
 						ushort size = r.ReadUInt16();
-						return size == 0xFFFF ? null : encoding.GetString(r.ReadBytes(size));
+						return size == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(size));
 					}
 					ulong total = r.ReadUInt64();
 					if (total == ulong.MaxValue)
@@ -509,7 +485,7 @@ namespace SqlServerStandIn
 					MemoryStream plp = new MemoryStream();
 					for (int chunk = r.ReadInt32(); chunk != 0; chunk = r.ReadInt32())
 					{ plp.Write(r.ReadBytes(chunk), 0, chunk); }
-					return encoding.GetString(plp.ToArray());
+					return Encoding.Unicode.GetString(plp.ToArray());
 				case 0x63:
 					r.ReadInt32();
 					r.ReadBytes(5);
@@ -549,10 +525,7 @@ namespace SqlServerStandIn
 			{
 				case 0x24: return new Guid(Data);
 				case 0x68: return Data[0] != 0;
-				case 0x6D: return Data.Length == 4 ? BitConverter.ToSingle(Data, 0) : BitConverter.ToDouble(Data, 0);
 				case 0x6F:
-					if (Data.Length == 4)
-					{ return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(Data, 0)).AddMinutes(BitConverter.ToUInt16(Data, 2)); }
 					return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(Data, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(Data, 4) / 0.3));
 				default:
 					switch (Data.Length)
