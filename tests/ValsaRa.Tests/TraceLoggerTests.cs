@@ -378,7 +378,7 @@ namespace ValsaRa.Tests
 		[Fact]
 		public void SkipsChangesThatAreNotTraced()
 		{
-			DataTable modules = Trail.Table("Modules", "ID", typeof(Guid), "Name", typeof(string), "Icon", typeof(Guid), "IsValid", typeof(bool), "ModulGroup", typeof(Guid), "Timestamp", typeof(DateTime));
+			DataTable modules = Trail.Table("Modules", "ID", typeof(Guid), "Name", typeof(string), "Icon", typeof(Guid), "IsValid", typeof(bool), "ModulGroup", typeof(Guid), "Timestamp", typeof(DateTime), "Note", typeof(string));
 			DataTable macs = Trail.Table("nmLocationMac", "Location", typeof(Guid), "Mac", typeof(Guid), "DelTime", typeof(DateTime), "FromDateSec", typeof(int), "ToDateDay", typeof(short));
 			DataTable profiles = Trail.Table("FiProfile", "ID", typeof(Guid), "ProfitA", typeof(string));
 			DataTable users = Trail.Table("Users", "ID", typeof(Guid), "UserGroup", typeof(Guid), "SwLoginMode", typeof(int));
@@ -391,6 +391,7 @@ namespace ValsaRa.Tests
 			{
 				DataRow module = modules.Rows[0], mac = macs.Rows[0];
 				module["Name"] = "A";
+				module["Note"] = "";
 				module["Icon"] = Guid.Empty;
 				module["Icon"] = DBNull.Value;
 				module["IsValid"] = false;
