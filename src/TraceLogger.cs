@@ -2264,7 +2264,7 @@ namespace ValsaRa
 					this.TraceCount++;
 				}
 
-				using (var Command = new SqlCommand(SB.ToString().TrimEnd().TrimEnd(','), this.taTraceLog.Connection))
+				using (var Command = new SqlCommand(SB.ToString().TrimEnd().TrimEnd(','), this.taTraceLog.Connection, this.taTraceLog.Transaction))
 				{
 					// Opens the connection only if needed, and closes it afterwards only when it
 					// was closed before, so a caller's open connection stays open.

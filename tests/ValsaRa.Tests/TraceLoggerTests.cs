@@ -262,13 +262,14 @@ namespace ValsaRa.Tests
 						{
 							step.Transaction = transaction;
 							step.AddManualTrace("X", Guid.NewGuid(), 1, 2);
+							step.AddManualBulkTrace(new System.Collections.Generic.List<Guid[]> { new[] { Guid.NewGuid(), Guid.NewGuid() } });
 						}
 						if (commit) transaction.Commit(); else transaction.Rollback();
 					}
 					logger.Transaction = null;
 					var steps = Trail.Steps(logger);
 					Assert.Equal(commit ? 2 : 0, steps.Count);
-					Assert.All(steps, s => Assert.Single(Trail.Entries(logger, s["ID"])));
+					Assert.Equal(commit ? new[] { 1, 2 } : new int[0], steps.Select(s => Trail.Entries(logger, s["ID"]).Count).OrderBy(n => n));
 				}
 			}
 		}
