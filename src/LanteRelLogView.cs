@@ -58,11 +58,11 @@ FROM     DtTraceLog LEFT OUTER JOIN
       // The caller's condition is wrapped in parentheses so its top-level ORs, as in
       // FillBySessionID, bind before the ANDs appended after it.
       myWhere.Append(String.Format(" ({0}) ", where));
-      // Opens the group that the filter loop fills and line 80 closes; both checks must stay
-      // identical or the parentheses will not balance.
-      if (UseFilter && (Filter != null)) myWhere.Append(" AND \n(");
+      // Opens the group that the filter loop fills and closes; both checks must stay
+      // identical or the parentheses will not balance. An empty Filter list filters nothing.
+      if (UseFilter && (Filter != null) && (Filter.Count > 0)) myWhere.Append(" AND \n(");
 
-      if (UseFilter && (Filter!=null))
+      if (UseFilter && (Filter!=null) && (Filter.Count > 0))
       {
         // Despite its name, this flag is false only while the first column is being written, so "
         // OR " goes between terms and never before the first one.
@@ -81,8 +81,7 @@ FROM     DtTraceLog LEFT OUTER JOIN
           myWhere.Append(String.Format("(DtTraceLog.ColumnName = {0})", filterParameter));
           whereParameters.Add(new SqlParameter(filterParameter, SqlDbType.NVarChar) { Value = f ?? "" });
         }
-        // With a filter list present, rows where both values are null or empty are dropped. An
-        // empty Filter list leaves "()" here, which is not valid SQL.
+        // With a filter list present, rows where both values are null or empty are dropped.
         myWhere.Append(") AND \n((ISNULL(OldValue,'') <> '') OR (ISNULL(NewValue,'') <> ''))");
       }
       if (UseSearch && (Search != ""))

@@ -235,10 +235,9 @@ GROUP BY DtTraceLog.ColumnName
             else
             {
                 sb.Append(string.Format(" ({0}) ", where));
-                if (this.Filter != null)
+                // An empty Filter list, like null, filters no column.
+                if ((this.Filter != null) && (this.Filter.Count > 0))
                 {
-                    // An empty Filter list produces "AND ()", which is invalid SQL, so callers
-                    // should pass null rather than an empty list to mean no column filter.
                     sb.Append(" AND \n(");
                     // The flag starts false and turns true after the first name, so " OR " goes
                     // only between terms. Example: two names give (a = @Filter0) OR (b =

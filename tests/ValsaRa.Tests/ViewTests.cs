@@ -172,6 +172,8 @@ namespace ValsaRa.Tests
 			Assert.Equal(new[] { name }, fill());
 			Assert.Equal(new[] { "Users.Name", "Users.Note", "Users.Phone" }, Keys(this.steps.GetColumnNames()));
 			Assert.Equal(new[] { "Batteries.Name", "Batteries.Note", "Batteries.Phone" }, Keys(this.steps.GetBatteryColumnNames()));
+			this.steps.Filter = new List<string>();
+			Assert.Equal(5, fill().Count);
 			this.steps.Filter = null;
 			this.steps.Search = "Ann";
 			Assert.Empty(fill());
@@ -211,6 +213,9 @@ namespace ValsaRa.Tests
 			this.log.SearchIsGuid = true;
 			Assert.Equal(new[] { "D" }, fill());
 			this.log.UseSearch = false;
+			Assert.Equal(new[] { "A", "B", "C", "D" }, fill());
+			this.log.UseFilter = true;
+			this.log.Filter = new List<string>();
 			Assert.Equal(new[] { "A", "B", "C", "D" }, fill());
 		}
 
