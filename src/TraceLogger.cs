@@ -121,7 +121,7 @@ namespace ValsaRa
 			this.taTraceLog = new DataSetDtTableAdapters.DtTraceLogTableAdapter();
 			this.taTraceLog.ClearBeforeFill = false;
 			this.taTraceLog.Connection = Connection;
-			this.taTraceSteps.ContinueUpdateOnError = true;
+			this.taTraceLog.ContinueUpdateOnError = true;
 
 			this.taDeletedElements = new DataSetDtTableAdapters.DtDeletedElementsTableAdapter();
 			this.taDeletedElements.ClearBeforeFill = false;
