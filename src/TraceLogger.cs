@@ -2241,10 +2241,12 @@ namespace ValsaRa
 
 			/// <summary>
 			/// Writes all pairs in one INSERT, each with the next entry number. Returns the last
-			/// number used.
+			/// number used; an empty list writes nothing.
 			/// </summary>
 			public int AddManualBulkTrace(List<Guid[]> RowIDs)
 			{
+				if (RowIDs.Count == 0)
+				{ return this.Step - 1; }
 				var stepID = "'" + this.StepID.ToString() + "'";
 				var SB = new StringBuilder();
 

@@ -96,6 +96,7 @@ namespace ValsaRa.Tests
 					Assert.Equal(4, step.AddManualTrace(row, row2, true, false));
 					Assert.Equal(5, step.AddManualTrace3(row, row2, user));
 					Assert.Equal(7, step.AddManualBulkTrace(new System.Collections.Generic.List<Guid[]> { new[] { row, row2 }, new[] { row2, row } }));
+					Assert.Equal(7, step.AddManualBulkTrace(new System.Collections.Generic.List<Guid[]>()));
 					step.ChangeManualTrace(2, "changed");
 				}
 				using (logger.AddManualStep(user, TraceActions.Login, Tables.DsTasks))
