@@ -21,8 +21,8 @@ namespace ValsaRa
         private SqlCommand columnNamesActualCommand = null;
 
         /// <summary>
-        /// Null means no column filter; a list limits steps to log rows whose ColumnName is one of
-        /// its entries.
+        /// Null or an empty list means no column filter; a list limits steps to log rows whose
+        /// ColumnName is one of its entries.
         /// </summary>
         public List<String> Filter = null;
         public bool SearchIsGuid = false;
