@@ -405,15 +405,14 @@ namespace ValsaRa
 		private int Step = 0;
 
 		/// <summary>
-		/// Steps within one second share the same timestamp and are told apart by SubTime. 10000000
-		/// ticks is one second. Example: calls at 12:00:00.2 and 12:00:00.9 both return 12:00:00.2,
-		/// and SubTime keeps counting. A call at 12:00:01.3 takes the new time and resets SubTime
-		/// to 0.
+		/// Steps within one second share the same timestamp and are told apart by SubTime.
+		/// Example: calls at 12:00:00.2 and 12:00:00.9 both return 12:00:00.2, and SubTime keeps
+		/// counting. A call at 12:00:01.3 takes the new time and resets SubTime to 0.
 		/// </summary>
 		internal DateTime GetTraceStepTimeStamp()
 		{
 			this.NewTimeStamp = DateTime.Now;
-			if ((this.NewTimeStamp.Ticks - this.LastTimeStamp.Ticks) >= 10000000)
+			if ((this.NewTimeStamp.Ticks - this.LastTimeStamp.Ticks) >= TimeSpan.TicksPerSecond)
 			{
 				this.SubTime = 0;
 				this.LastTimeStamp = this.NewTimeStamp;
