@@ -399,7 +399,6 @@ namespace ValsaRa
 
 
 
-		private DateTime NewTimeStamp;
 		internal Int16 SubTime = 0;
 		private bool StepIdWritten = false;
 		private int Step = 0;
@@ -411,11 +410,11 @@ namespace ValsaRa
 		/// </summary>
 		internal DateTime GetTraceStepTimeStamp()
 		{
-			this.NewTimeStamp = DateTime.Now;
-			if ((this.NewTimeStamp.Ticks - this.LastTimeStamp.Ticks) >= TimeSpan.TicksPerSecond)
+			DateTime NewTimeStamp = DateTime.Now;
+			if ((NewTimeStamp.Ticks - this.LastTimeStamp.Ticks) >= TimeSpan.TicksPerSecond)
 			{
 				this.SubTime = 0;
-				this.LastTimeStamp = this.NewTimeStamp;
+				this.LastTimeStamp = NewTimeStamp;
 			}
 			return this.LastTimeStamp;
 		}
