@@ -437,15 +437,15 @@ namespace ValsaRa
 
 				try
 				{
-					Guid Icon = Guid.Empty;
+					Guid ParentScope = Guid.Empty;
 					if (iTable == (Int16)Tables.Batteries)
 					{
 						try
-						{ Icon = (Guid)e.Row["ParentScope"]; }
+						{ ParentScope = (Guid)e.Row["ParentScope"]; }
 						catch
 						{ }
 						// Battery rows are named from first and last name, not from a Name column.
-						this.taDeletedElements.Insert((Guid)e.Row[0], TraceLogger.ConcatFirstnameLastname((System.String)e.Row["Firstname"], (System.String)e.Row["Lastname"]), (Guid)e.Row["Icon"], iTable, Icon);
+						this.taDeletedElements.Insert((Guid)e.Row[0], TraceLogger.ConcatFirstnameLastname((System.String)e.Row["Firstname"], (System.String)e.Row["Lastname"]), (Guid)e.Row["Icon"], iTable, ParentScope);
 					}
 					else if (iTable == (Int16)Tables.SmsActions)
 					{
@@ -471,10 +471,10 @@ namespace ValsaRa
 							 (iTable != (Int16)Tables.BatteryLinks))
 					{
 						try
-						{ Icon = (Guid)e.Row["ParentScope"]; }
+						{ ParentScope = (Guid)e.Row["ParentScope"]; }
 						catch
 						{ }
-						this.taDeletedElements.Insert((Guid)e.Row[0], (String)e.Row["Name"], (Guid)e.Row["Icon"], iTable, Icon);
+						this.taDeletedElements.Insert((Guid)e.Row[0], (String)e.Row["Name"], (Guid)e.Row["Icon"], iTable, ParentScope);
 					}
 				}
 				catch (Exception ex)
