@@ -64,17 +64,16 @@ FROM     DtTraceLog LEFT OUTER JOIN
 
       if (UseFilter && (Filter!=null) && (Filter.Count > 0))
       {
-        // Despite its name, this flag is false only while the first column is being written, so "
-        // OR " goes between terms and never before the first one.
-        bool firstStatement = false;
+        // " OR " goes between terms and never before the first one.
+        bool afterFirst = false;
         foreach (string f in Filter)
         {
-          if (firstStatement)
+          if (afterFirst)
           {
             myWhere.Append(" OR \n");
           }
           else
-            firstStatement = true;
+            afterFirst = true;
           // Parameter names come from the list count, so two filters give @Filter0 and @Filter1,
           // and @Search, added later, cannot collide with them.
           string filterParameter = "@Filter" + whereParameters.Count;

@@ -242,11 +242,11 @@ GROUP BY DtTraceLog.ColumnName
                     // The flag starts false and turns true after the first name, so " OR " goes
                     // only between terms. Example: two names give (a = @Filter0) OR (b =
                     // @Filter1).
-                    bool first = false;
+                    bool afterFirst = false;
                     int filterIndex = 0;
                     foreach (String name in this.Filter)
                     {
-                        if (first) sb.Append(" OR \n"); else first = true;
+                        if (afterFirst) sb.Append(" OR \n"); else afterFirst = true;
                         // Each column name gets its own numbered parameter so names are never
                         // pasted into the SQL text.
                         string parameterName = "@Filter" + filterIndex++;
