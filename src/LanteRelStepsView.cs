@@ -195,7 +195,7 @@ GROUP BY DtTraceLog.ColumnName
             // The column-name query always keeps rows where OldValue or NewValue is non-empty, so
             // a column that only ever changed from null to empty string never appears in the name
             // list.
-            string where2 = string.Format(" ({0}) AND ((ISNULL(OldValue,'') <> '') OR (ISNULL(NewValue,'') <> '')) ", where);
+            string columnNamesWhere = string.Format(" ({0}) AND ((ISNULL(OldValue,'') <> '') OR (ISNULL(NewValue,'') <> '')) ", where);
 
             // Each FillBy replaces the column-name command, so GetColumnNames and
             // GetBatteryColumnNames always describe the last steps query run; before any FillBy
@@ -207,11 +207,11 @@ GROUP BY DtTraceLog.ColumnName
             {
                 // The column-name query uses only the base where clause, not Filter or Search, so
                 // the name list stays the same while the user narrows by column or text.
-                columnNamesActualCommand.CommandText = selectColumnNamesWithSession + "\n" + "WHERE " + where2 + columnNamesGroupOrder;
+                columnNamesActualCommand.CommandText = selectColumnNamesWithSession + "\n" + "WHERE " + columnNamesWhere + columnNamesGroupOrder;
             }
             else
             {
-                columnNamesActualCommand.CommandText = selectColumnNamesWithoutSession + "\n" + "WHERE " + where2 + columnNamesGroupOrder;
+                columnNamesActualCommand.CommandText = selectColumnNamesWithoutSession + "\n" + "WHERE " + columnNamesWhere + columnNamesGroupOrder;
             }
             columnNamesActualCommand.CommandType = CommandType.Text;
             columnNamesActualCommand.CommandTimeout = 120;
