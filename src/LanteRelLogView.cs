@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Linq;
-using System.Xml.Serialization;
 using LANNEZO3;
 
 namespace ValsaRa

@@ -7,7 +7,6 @@ namespace ValsaRa
 	using System.Collections.Generic;
 	using System.Data;
 	using System.Data.SqlClient;
-	using System.Linq;
 	using System.Text;
 	using LANNEZO3;
 
