@@ -81,10 +81,10 @@ namespace ValsaRa
 		private Nullable<TimeSpan> DeleteAtTimeOfDay;
 		private int TraceLogDeleteDays = 90;
 		/// <summary>
-		/// Static, so every logger shares one cleanup schedule. DateTime(0) means the first check
-		/// is always due.
+		/// Static, so every logger shares one cleanup schedule. DateTime.MinValue means the first
+		/// check is always due.
 		/// </summary>
-		protected static DateTime NextDeleteTime = new DateTime(0);
+		protected static DateTime NextDeleteTime = DateTime.MinValue;
 
 		public static readonly string[] ManualStringTrace = new String[] { "DsTasks.Report_HeadLine", "DsTasks.Report_FootLine", "DsTasks.Report_ExportType", "DsTasks.Report_FileName", "DsTasks.Report_Directory", "DsTasks.Report_SendMail", "DsTasks.Report_EmailAddresses", "DsTasks.Report_Subject", "DsTasks.Report_LastXDays", "DsTasks.Report_TillDayY" };
 
